@@ -29,7 +29,7 @@ namespace Chameleon.Extra {
     /// Tracked objects are cleaned first, then the stack is disposed and dropped.
     /// </summary>
     private void Release() {
-      this._garbages.Clean();
+      _finalizer.Clean();
 #pragma warning disable 0219
       using (this._stack) this._stack = null;
     }
