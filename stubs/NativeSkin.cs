@@ -135,48 +135,34 @@ namespace Chameleon {
     }
 
     public override void GetField(IntPtr record, string name, int index, ref int type, ref Value value) {
-      string text = null;
+      Field field;
       if (record == NIL && name == USE_CONST) {
+        field = new Field() { _type = STRING_TYPE };
         foreach (FieldInfo info in typeof(Skin).GetFields(BindingFlags.Public | BindingFlags.Static))
           if (info.FieldType == typeof(Consts) && ((Consts)info.GetValue(null))._id == index)
-            text = info.Name;
+            field._value = info.Name;
       } else if (name == null && index == COUNT_FIELD) {
-        value.i = this.Find(record)._fields.Count;
-        type = INT32_TYPE;
-        return;
+        field = new Field() { _type = INT32_TYPE, _value = (long)this.Find(record)._fields.Count };
       } else {
-        Field field = this.Lookup(this.Find(record), name, index, false);
-        if (field == null || field._type == EMPTY_TYPE) {
-          value = EMPTY;
-          type = EMPTY_TYPE;
-          return;
-        }
-        if (type == NAME_TYPE) {
-          text = field._name;
-        } else if (field._value is Record held) {
-          value.p = held._pointer;
-          type = POINTER_TYPE;
-          return;
-        } else if (field._value is long bits) {
-          value._value = bits;
-          type = field._type;
-          return;
-        } else if (type == GENERIC_TYPE) {
-          value.p = this.Text(field._value as byte[] ?? Encoding.UTF8.GetBytes((string)field._value));
-          type = field._type;
-          return;
-        } else {
-          text = field._value as string ?? Encoding.UTF8.GetString((byte[])field._value);
-        }
+        field = this.Lookup(this.Find(record), name, index, false);
+        if (field != null && type == NAME_TYPE) field = new Field() { _type = STRING_TYPE, _value = field._name };
       }
-      if (text == null) {
-        value = EMPTY;
+      object held = field != null ? field._value : null;
+      value = EMPTY;
+      if (held == null) {
         type = EMPTY_TYPE;
-        return;
+      } else if (held is Record sub) {
+        value.p = sub._pointer;
+        type = POINTER_TYPE;
+      } else if (held is long bits) {
+        value._value = bits;
+        type = field._type;
+      } else {
+        // Text goes out NUL-ended; a generic read keeps the held type, others get -(length+1).
+        byte[] bytes = held as byte[] ?? Encoding.UTF8.GetBytes((string)held);
+        value.p = this.Text(bytes);
+        type = type == GENERIC_TYPE ? field._type : -(bytes.Length + 1);
       }
-      byte[] bytes = Encoding.UTF8.GetBytes(text);
-      value.p = this.Text(bytes);
-      type = -(bytes.Length + 1);
     }
 
     public override void SetField(IntPtr record, string name, ref int index, int type, ref Value value) {

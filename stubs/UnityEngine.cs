@@ -8,6 +8,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
+#pragma warning disable 0660, 0661 // == adds Unity's destroyed-is-null rule; Equals stays identity
     public class Object
     {
         internal bool destroyed;
