@@ -231,25 +231,28 @@ namespace UnityEngine
         {
             get
             {
-                Rect outer = parent is RectTransform owner ? owner.rect : new Rect();
                 return new Rect
                 {
-                    width = outer.width * (anchorMax.x - anchorMin.x) + sizeDelta.x,
-                    height = outer.height * (anchorMax.y - anchorMin.y) + sizeDelta.y
+                    width = parentRect.width * (anchorMax.x - anchorMin.x) + sizeDelta.x,
+                    height = parentRect.height * (anchorMax.y - anchorMin.y) + sizeDelta.y
                 };
             }
         }
 
+        private Rect parentRect
+        {
+            get { return parent is RectTransform owner ? owner.rect : new Rect(); }
+        }
+
         public void SetSizeWithCurrentAnchors(Axis axis, float size)
         {
-            Rect outer = parent is RectTransform owner ? owner.rect : new Rect();
             if (axis == Axis.Horizontal)
             {
-                sizeDelta.x = size - outer.width * (anchorMax.x - anchorMin.x);
+                sizeDelta.x = size - parentRect.width * (anchorMax.x - anchorMin.x);
             }
             else
             {
-                sizeDelta.y = size - outer.height * (anchorMax.y - anchorMin.y);
+                sizeDelta.y = size - parentRect.height * (anchorMax.y - anchorMin.y);
             }
         }
     }
