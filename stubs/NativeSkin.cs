@@ -304,10 +304,14 @@ namespace Chameleon {
 
     ///////////////////// sockets and feeds ////////////////////
 
-    public override IntPtr CreateSocket(IntPtr socket, int[] socketClasses) {
+    private IntPtr Open(HashSet<IntPtr> live) { // hand out a new live handle
       IntPtr handle = (IntPtr)this._next++;
-      this._sockets.Add(handle);
+      live.Add(handle);
       return handle;
+    }
+
+    public override IntPtr CreateSocket(IntPtr socket, int[] socketClasses) {
+      return this.Open(this._sockets);
     }
 
     public override void DeleteSocket(IntPtr socket) {
@@ -315,9 +319,7 @@ namespace Chameleon {
     }
 
     public override IntPtr CreateFeed(int feedClass, IntPtr feed, IntPtr message, IntPtr socket) {
-      IntPtr handle = (IntPtr)this._next++;
-      this._feeds.Add(handle);
-      return handle;
+      return this.Open(this._feeds);
     }
 
     public override void DeleteFeed(IntPtr feed) {
