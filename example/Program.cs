@@ -5,6 +5,7 @@
 //   table ROWS [COLS]         lays out, scrolls and clicks a UTableView
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using Chameleon;
 using UnityEngine;
@@ -112,7 +113,7 @@ static class Program
     {
         GameObject scroll = new GameObject("Scroll", typeof(RectTransform), typeof(ScrollRect));
         RectTransform view = scroll.GetComponent<RectTransform>();
-        view.sizeDelta = new Vector2(300 * cols, 200);
+        view.sizeDelta = new Vector2(600, 200);
         GameObject content = new GameObject("Content", typeof(RectTransform));
         content.transform.SetParent(view, false);
         RectTransform table = content.GetComponent<RectTransform>();
@@ -140,8 +141,8 @@ static class Program
 
         Engine.Frame(0);
         PrintCells(table);
-        table.anchoredPosition = new Vector2(table.anchoredPosition.x, table.anchoredPosition.y + view.rect.height);
-        Console.WriteLine("scrolled down one page");
+        table.anchoredPosition = new Vector2(table.anchoredPosition.x - view.rect.width, table.anchoredPosition.y + view.rect.height);
+        Console.WriteLine("scrolled down one page and right one view width");
         Engine.Frame(0);
         PrintCells(table);
         UCellController[] cells = table.GetComponentsInChildren<UCellController>();
@@ -151,9 +152,12 @@ static class Program
 
     static void PrintCells(RectTransform table)
     {
-        foreach (UCellController cell in table.GetComponentsInChildren<UCellController>())
+        // Top to bottom, then left to right.
+        foreach (RectTransform cell in table.GetComponentsInChildren<UCellController>()
+            .Select(c => c.GetComponent<RectTransform>())
+            .OrderBy(c => -c.anchoredPosition.y).ThenBy(c => c.anchoredPosition.x))
         {
-            Console.WriteLine("cell " + cell.gameObject.name);
+            Console.WriteLine("cell " + cell.gameObject.name + " at " + cell.anchoredPosition.x + "," + cell.anchoredPosition.y);
         }
     }
 }

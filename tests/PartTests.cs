@@ -45,13 +45,15 @@ public class PartTests
         return ble;
     }
 
-    private static UTableView NewTable(int rows, List<int> clicks)
+    // A view of 600 x 200 and cells of 300 x 50, anchored at the content's top-left.
+    private static UTableView NewTable(int rows, int cols, float contentAnchorMaxX, List<int> clicks)
     {
         RectTransform view = new GameObject("scroll", typeof(RectTransform), typeof(ScrollRect)).GetComponent<RectTransform>();
-        view.sizeDelta = new Vector2(300, 200);
+        view.sizeDelta = new Vector2(600, 200);
         RectTransform content = new GameObject("content", typeof(RectTransform)).GetComponent<RectTransform>();
         content.SetParent(view, false);
-        content.anchorMin = content.anchorMax = new Vector2(0, 1);
+        content.anchorMin = new Vector2(0, 1);
+        content.anchorMax = new Vector2(contentAnchorMaxX, 1);
         view.GetComponent<ScrollRect>().content = content;
         RectTransform cell = new GameObject("cell", typeof(RectTransform)).GetComponent<RectTransform>();
         cell.SetParent(content, false);
@@ -60,13 +62,20 @@ public class PartTests
         UTableView table = content.gameObject.AddComponent<UTableView>();
         table._cell = cell;
         table._rows = rows;
-        table._cols = 1;
+        table._cols = cols;
         table._onUpdate = new UTableView.UpdatedEvent();
         table._onUpdate.AddListener((index, filled) => filled.name = "row " + UTableView.RowOf(index));
         table._onClick = new UTableView.ClickedEvent();
         table._onClick.AddListener((index, selectable) => clicks.Add(index));
         Engine.Frame(0);
         return table;
+    }
+
+    // Row 0's cells, each as its column and its x.
+    private static string[] RowZero(UTableView table)
+    {
+        return Enumerable.Range(0, table._cols).Where(col => table.GetCell(0, col) != null)
+            .Select(col => col + " at " + table.GetCell(0, col).anchoredPosition.x).ToArray();
     }
 
     private static string[] Names(UTableView table)
@@ -77,7 +86,7 @@ public class PartTests
     [Fact]
     public void TableHoldsOnlyVisibleRowsAndRecyclesThemOnScroll()
     {
-        UTableView table = NewTable(100, new List<int>());
+        UTableView table = NewTable(100, 1, 0, new List<int>());
         UCellController[] cells = table.GetComponentsInChildren<UCellController>();
         Assert.Equal(new[] { "row 0", "row 1", "row 2", "row 3", "row 4" }, Names(table));
         RectTransform content = table.GetComponent<RectTransform>();
@@ -89,11 +98,25 @@ public class PartTests
         GameObject.Destroy(table.transform.parent.gameObject);
     }
 
+    [Theory]
+    [InlineData(1f)]
+    [InlineData(0f)]
+    public void TableGridShowsTheViewsColumnsInPlaceAndScrollsRight(float contentAnchorMaxX)
+    {
+        UTableView table = NewTable(20, 4, contentAnchorMaxX, new List<int>());
+        Assert.Equal(new[] { "0 at 150", "1 at 450", "2 at 750" }, RowZero(table));
+        RectTransform content = table.GetComponent<RectTransform>();
+        content.anchoredPosition = new Vector2(content.anchoredPosition.x - 600, content.anchoredPosition.y);
+        Engine.Frame(0);
+        Assert.Equal(new[] { "1 at 450", "2 at 750", "3 at 1050" }, RowZero(table));
+        GameObject.Destroy(table.transform.parent.gameObject);
+    }
+
     [Fact]
     public void TableClickReportsTheCellsCurrentIndex()
     {
         List<int> clicks = new List<int>();
-        UTableView table = NewTable(100, clicks);
+        UTableView table = NewTable(100, 1, 0, clicks);
         RectTransform content = table.GetComponent<RectTransform>();
         content.anchoredPosition = new Vector2(content.anchoredPosition.x, content.anchoredPosition.y + 100);
         Engine.Frame(0);

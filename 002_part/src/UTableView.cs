@@ -204,7 +204,7 @@ public class UTableView : UIBehaviour
 		CellRange set = new CellRange();
 		if (_table != null && _scroll != null && _cell != null) {
 			_cellOffset = new Vector2(
-				_table.rect.width / 2 - _table.anchoredPosition.x + _scroll.rect.width * (_table.anchorMax.x - _table.anchorMin.x) / 2,
+				_table.rect.width / 2 - _table.anchoredPosition.x - _scroll.rect.width * (_table.anchorMin.x + _table.anchorMax.x) / 2,
 				_table.rect.height / 2 + _table.anchoredPosition.y - _scroll.rect.height * (2 - _table.anchorMax.y - _table.anchorMin.y) / 2
 			);
 			set._row0 = Mathf.FloorToInt(_cellOffset.y / _cell.rect.height);
@@ -349,7 +349,7 @@ public class UTableView : UIBehaviour
 		// rearrange cells.
 		for (var row = _visibleRange._row0; row < _visibleRange._row1; row++) {
 			// Shifts by the cell's anchor span so placement matches the template's own anchoring.
-			col0 = (_visibleRange._col0 + (_cell.anchorMax.x - _cell.anchorMin.x - 1) / 2) * _cell.rect.width;
+			col0 = (_visibleRange._col0 + (1 - _cell.anchorMax.x + _cell.anchorMin.x) / 2) * _cell.rect.width;
 			for (var col = _visibleRange._col0; col < _visibleRange._col1; col++) {
 				ok = IndexOf(row, col);
 				pooled = _cells[ok];
