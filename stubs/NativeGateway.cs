@@ -85,9 +85,10 @@ internal class NearbyMessagesModule
         return null;
     }
 
+    // The folder is read again only once the events of the last read are all popped.
     private Dictionary<string, object> PopMessage()
     {
-        if (subscribing)
+        if (subscribing && queue.Count == 0)
         {
             Dictionary<string, string> now = new Dictionary<string, string>();
             foreach (string file in Directory.GetFiles(folder))
