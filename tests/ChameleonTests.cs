@@ -56,6 +56,7 @@ public class ChameleonTests {
     IntPtr sub = NewRecord(("x", 7));
     IntPtr record = NewRecord(("n", 5), ("s", "text"), ("sub", sub));
     engine.DeleteRecord(sub);
+    Message child;
     using (Message message = new Message(record)) {
       Assert.Equal(3, message.Count);
       List<Message.Pair> pairs = message.Cast<Message.Pair>().ToList();
@@ -63,7 +64,7 @@ public class ChameleonTests {
       Assert.Equal(5, pairs[0]._value);
       Assert.Equal("text", pairs[1]._value);
       Assert.Equal("text", message.GetString("s"));
-      Message child = message.GetMessage("sub");
+      child = message.GetMessage("sub");
       Assert.Same(child, message.GetMessage("sub"));
       Assert.Same(child, message.GetValue(2));
       Assert.Equal(7, child.GetValue(0));
@@ -74,6 +75,7 @@ public class ChameleonTests {
       }
       Assert.Equal(3, message.Count);
     }
+    Assert.Null(child.ToString());
   }
 
   [Theory]
@@ -126,6 +128,10 @@ public class ChameleonTests {
     Assert.False(end);
     pool.GetRef(30, ref end);
     Assert.True(end);
+    ReferencePool shared = new ReferencePool(2, false);
+    int[] indices = new int[4000];
+    System.Threading.Tasks.Parallel.For(0, indices.Length, i => indices[i] = shared.AddRef(new object()));
+    Assert.Equal(Enumerable.Range(0, indices.Length), indices.OrderBy(i => i));
   }
 
   [Fact]

@@ -181,7 +181,9 @@ namespace Chameleon {
           return acc+I;
         }
         if (next[I] != null) {
-          next = (Link[])next[I]._reference;
+          Link[] chain;
+          do chain = (Link[])Volatile.Read(ref next[I]._reference); while (chain == null);
+          next = chain;
         } else {
           Link link = new Link();
           // Only the thread whose CAS installs the link allocates the next array. Others spin

@@ -117,11 +117,16 @@ namespace Chameleon.Calls {
 
     /// <summary>
     /// A true result from the finalizer returns early, leaving the native record neither deleted
-    /// nor cleared. With no finalizer set, the record is always deleted.
+    /// nor cleared. Otherwise the cached sub-messages are disposed first. With no finalizer set, the
+    /// record is always deleted.
     /// </summary>
     private void Release() {
       if (this.FreeFinalizer())
         return;
+      if (this._cache != null) {
+        foreach (Object item in this._cache.Values)
+          if (item is Message) ((Message)item).Dispose();
+      }
       if (this._record != Skin.NIL) {
         Skin._extern.DeleteRecord(this._record);
       }
