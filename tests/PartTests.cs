@@ -95,6 +95,11 @@ public class PartTests
         Assert.Equal(new[] { "row 4", "row 5", "row 6", "row 7", "row 8" }, Names(table));
         Assert.Equal(cells.OrderBy(c => c.GetHashCode()), table.GetComponentsInChildren<UCellController>().OrderBy(c => c.GetHashCode()));
         Assert.Single(cells, c => !c._cloned);
+        content.anchoredPosition = new Vector2(content.anchoredPosition.x, content.anchoredPosition.y - 50);
+        Engine.Frame(0);
+        table.transform.parent.GetComponent<RectTransform>().sizeDelta = new Vector2(600, 50);
+        Engine.Frame(0);
+        Assert.Equal(new[] { "row 3", "row 4" }, Names(table));
         GameObject.Destroy(table.transform.parent.gameObject);
     }
 

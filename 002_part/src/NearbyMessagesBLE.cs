@@ -211,7 +211,7 @@ public class NearbyMessagesBLE : MonoBehaviour
 
         while (true)
         {
-            if (!IsInitialized)
+            while (!IsInitialized)
             {
                 yield return null;
             }

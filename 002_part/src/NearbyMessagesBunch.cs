@@ -129,6 +129,7 @@ public class NearbyMessagesBunch : MonoBehaviour {
     {
         Dictionary<string, object> options = new Dictionary<string, object>();
         options.Add("message", message);
+        options.Add("useDiscoveryMediumsAudioAtiOS", useDiscoveryMediumsAudioAtiOS);
 
         NativeGateway.dispatch(BUNCH, "publish", options);
     }

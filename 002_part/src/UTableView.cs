@@ -342,6 +342,7 @@ public class UTableView : UIBehaviour
 				var index = IndexOf(_visibleRange._row0, _visibleRange._col0);
 				_cells.TryGetValue(index, out pooled);
 				_cells[index] = _cell;
+				_invalidates.Add(index);
 			}
 			if (pooled != null)
 				DestroyImmediate(pooled.gameObject);
