@@ -1,4 +1,4 @@
-// Stand-in for Unity's UI, event and event-system modules: only the members that the 002_part
+// Stand-in for Unity's UI, event and event-system modules: only the members that the Part
 // scripts call. ScrollRect works out its normalized position from where its content stands in
 // the ScrollRect's own rect, taking the content's pivot at its centre.
 using System;

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: only the members that the 002_part scripts call, plus
+// Stand-in for the Unity engine: only the members that the Part scripts call, plus
 // Engine.Frame, the one call by which the host plays a frame. Behaviours get Awake, OnEnable and
 // Update by name as Unity does; coroutines run at once to their first yield, then one step a frame.
 using System;
