@@ -1,9 +1,9 @@
 namespace Chameleon {
   public class Atomic {
     /// <summary>
-    /// Compares by reference only, so an overloaded == or Equals on Typ is never used.
+    /// Compares by reference only, so an overloaded == or Equals on T is never used.
     /// </summary>
-    public static bool Equals<Typ>(Typ result, Typ comparand) where Typ: class {
+    public static bool Equals<T>(T result, T comparand) where T: class {
       return ReferenceEquals(result, comparand);
     }
   }

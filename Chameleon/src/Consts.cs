@@ -9,12 +9,10 @@ namespace Chameleon { // skin constants
       this._id = id;
     }
     public static implicit operator int(Consts c) {
-      int id = c._id;
-      return id;
+      return c._id;
     }
     public override string ToString() {
-      string text = Skin.ToString(this._id);
-      return text;
+      return Skin.ToString(this._id);
     }
   }
 }

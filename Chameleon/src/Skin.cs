@@ -133,15 +133,11 @@ namespace Chameleon
 		public static readonly Consts OsType= new Consts(7);
 		public static readonly Consts OsVersion= new Consts(8);
 		public static readonly Consts RandomUuid= new Consts(9);
-		/// <summary>
-		/// Ids 10 through 14 reuse the type constants, so changing STRING_TYPE, BYTES_TYPE,
-		/// SOCKET_TYPE or STREAM_TYPE shifts these ids out of sequence.
-		/// </summary>
-		public static readonly Consts PermanentUuid= new Consts(STRING_TYPE);
-		public static readonly Consts DeviceId= new Consts(BYTES_TYPE);
+		public static readonly Consts PermanentUuid= new Consts(10);
+		public static readonly Consts DeviceId= new Consts(11);
 		public static readonly Consts DeviceModel= new Consts(12);
-		public static readonly Consts NetworkStatus= new Consts(SOCKET_TYPE);
-		public static readonly Consts Offline= new Consts(STREAM_TYPE);
+		public static readonly Consts NetworkStatus= new Consts(13);
+		public static readonly Consts Offline= new Consts(14);
 		public static readonly Consts Carrier= new Consts(15);
 		public static readonly Consts Other= new Consts(16);
 		public static readonly Consts Wired= new Consts(17);
@@ -181,11 +177,7 @@ namespace Chameleon
 		public static readonly Consts DES= new Consts(61);
 		public static readonly Consts TripleDES= new Consts(62);
 		public static readonly Consts Blowfish= new Consts(63);
-		/// <summary>
-		/// CRYPTO_PADDING is 0x40, which is 64 and fits between 63 and 65. Changing that flag moves
-		/// this id.
-		/// </summary>
-		public static readonly Consts AES= new Consts(CRYPTO_PADDING);
+		public static readonly Consts AES= new Consts(64);
 		public static readonly Consts PKCS7= new Consts(65);
 		
 		public static readonly Consts SocketStatus= new Consts(71);
@@ -227,12 +219,12 @@ namespace Chameleon
 			/// <summary>
 			/// This truncates to the low 8 bits. For example, _value 0x1FF reads as 255.
 			/// </summary>
-			public byte b { get { return (byte)((int)_value); } }
+			public byte b { get { return (byte)_value; } }
 
 			/// <summary>
 			/// This truncates to the low 16 bits. For example, _value 0x18000 reads as -32768.
 			/// </summary>
-			public short s { get { return (short)((int)_value); } }
+			public short s { get { return (short)_value; } }
 
 			public int i {
 				// Assigning an int sign-extends it. For example, i = -1 makes l read -1 and z read
@@ -242,7 +234,7 @@ namespace Chameleon
 
 			public long l { get { return  _value; } }
 
-			public float f { get { return (float)BitConverter.ToSingle(
+			public float f { get { return BitConverter.ToSingle(
 						BitConverter.GetBytes((int)_value), 0); } }
 
 			/// <summary>
@@ -477,7 +469,7 @@ namespace Chameleon
 			// length code used below.
 			int typeId = STRING_TYPE;
 			Skin.Value value = new Skin.Value();
-			IntPtr record = (IntPtr)0;
+			IntPtr record = Skin.NIL;
 
 			// This lookup passes a zero record, USE_CONST as the name and cid in the index slot.
 			// The text pointer comes back in value and its length in typeId, so _extern must be
@@ -492,7 +484,7 @@ namespace Chameleon
 	
 	public class Func1<_Ret, _Arg>
 	{
-		public delegate _Ret Del(_Arg A_0);
+		public delegate _Ret Del(_Arg arg);
 		
 		private Redirect _redirect;
 	}
