@@ -34,14 +34,12 @@ namespace Chameleon.Calls {
         get {
           // A new Pair is built on every read. Reading Current before the first MoveNext passes
           // index -1 to the native calls.
-          Object item = new Pair() { _name = _message.GetName(_index), _value = _message.GetValue(_index) };
-          return item;
+          return new Pair() { _name = _message.GetName(_index), _value = _message.GetValue(_index) };
         }
       }
 
       public virtual bool MoveNext() {
-        bool result = ++_index < _message.GetCount();
-        return result;
+        return ++_index < _message.GetCount();
       }
 
       public virtual void Reset() {
@@ -60,7 +58,7 @@ namespace Chameleon.Calls {
       value.p = copy._record;
       // The new record is created from the copy's handle, so the copy keeps and still owns its own
       // record.
-      this._record = Skin._extern.CreateRecord(12, ref value, 0);
+      this._record = Skin._extern.CreateRecord(Skin.MESSAGE_TYPE, ref value, Skin.NO_PARSER);
       if (copy._cache != null) {
         List<IntPtr> keys = new List<IntPtr>(copy._cache.Keys);
         for (int I = 0; I < keys.Count; I++) {
@@ -69,15 +67,15 @@ namespace Chameleon.Calls {
           // Cached values that are not messages are shared by reference, not copied.
           if (!(item is Message)) {
             if (this._cache == null) this._cache = new Dictionary<IntPtr, Object>();
-            this._cache[keys[I]] = copy._cache[keys[I]];
+            this._cache[key] = item;
             continue;
           }
           // Sub-messages are copied recursively. A copy is kept only when its own cache is
           // non-null; otherwise it is disposed at once.
-          Message reset = new Message((Message)copy._cache[keys[I]]);
+          Message reset = new Message((Message)item);
           if (reset._cache != null) {
             if (this._cache == null) this._cache = new Dictionary<IntPtr, Object>();
-            this._cache[keys[I]] = reset;
+            this._cache[key] = reset;
             continue;
           }
 #pragma warning disable 0219
@@ -104,14 +102,12 @@ namespace Chameleon.Calls {
     public static Skin.IFinalizer _finalizer = null;
 
     public virtual IEnumerator GetEnumerator() {
-      IEnumerator list = new Message.Enumerator(this);
-      return list;
+      return new Message.Enumerator(this);
     }
 
     public int Count {
       get {
-        int result = this.GetCount();
-        return result;
+        return this.GetCount();
       }
     }
 
@@ -154,62 +150,53 @@ namespace Chameleon.Calls {
     }
 
     public override string ToString() { // convert to string
-      string text = this._record != Skin.NIL ? Skin._extern.GetString(this._record, null, -1, 10, 0) : null;
-      return text;
+      return this._record != Skin.NIL ? Skin._extern.GetString(this._record, null, Skin.DESCRIPTION_FIELD, Skin.STRING_TYPE, Skin.NO_PARSER) : null;
     }
 
     public int GetCount() { // number of fields
       // The field count is read as an int32 at index -4 with no name.
-      int result = this.GetInt32(null, -4);
-      return result;
+      return this.GetInt32(null, Skin.COUNT_FIELD);
     }
 
     public String GetName(int index) { // get name at index
-      int type = -2;
+      int type = Skin.NAME_TYPE;
       Skin.Value value = Skin.EMPTY;
       Skin._extern.GetField(this._record, null, index, ref type, ref value);
       // The call writes back a negative type that carries the length: a returned type of -6 gives
       // -(-6) - 1 = 5 ANSI chars.
-      String text = value.p != Skin.NIL ? Marshal.PtrToStringAnsi(value.p, -type - 1) : null;
-      return text;
+      return value.p != Skin.NIL ? Marshal.PtrToStringAnsi(value.p, -type - 1) : null;
     }
 
     private int GetInt32(String name, int index) { // get int32 field value
-      int type = 5;
+      int type = Skin.INT32_TYPE;
       Skin.Value value = Skin.EMPTY;
       Skin._extern.GetField(this._record, name, index, ref type, ref value);
-      int result = value.i;
-      return result;
+      return value.i;
     }
 
     private String GetString(String name, int index) { // get string field value
-      String text = Skin._extern.GetString(this._record, name, index, 10, 0);
-      return text;
+      return Skin._extern.GetString(this._record, name, index, Skin.STRING_TYPE, Skin.NO_PARSER);
     }
  
     public String GetString(String name) { // get string field value
-      String result = this.GetString(name, 0);
-      return result;
+      return this.GetString(name, 0);
     }
 
     private Message GetMessage(String name, int index) { // get message field value
-      int type = 12;
+      int type = Skin.MESSAGE_TYPE;
       Skin.Value value = Skin.EMPTY;
       Skin._extern.GetField(this._record, name, index, ref type, ref value);
       // The whole Value is compared with EMPTY. Non-empty results go through the cache, so
       // repeated reads return the same Message instance.
-      Message result = value != Skin.EMPTY ? (Message)this.CacheMessage(value) : null;
-      return result;
+      return value != Skin.EMPTY ? (Message)this.CacheMessage(value) : null;
     }
  
     public Message GetMessage(String name) { // get message field value
-      Message result = this.GetMessage(name, 0);
-      return result;
+      return this.GetMessage(name, 0);
     }
  
     public Message GetMessage(int index) { // get message field value
-      Message result = this.GetMessage(null, index);
-      return result;
+      return this.GetMessage(null, index);
     }
 
     /// <summary>
@@ -217,37 +204,37 @@ namespace Chameleon.Calls {
     /// value; positive codes not listed yield null.
     /// </summary>
     private Object GetValue(String name, int index) { // get field value
-      int type = -1;
+      int type = Skin.GENERIC_TYPE;
       Skin.Value value = Skin.EMPTY;
       Skin._extern.GetField(this._record, name, index, ref type, ref value);
       Object item;
       switch (type) {
-      case 1:
+      case Skin.BOOL_TYPE:
         item = value.z;
         break;
-      case 2:
+      case Skin.BYTE_TYPE:
         item = value.b;
         break;
-      case 4:
+      case Skin.INT16_TYPE:
         item = value.s;
         break;
-      case 5:
+      case Skin.INT32_TYPE:
         item = value.i;
         break;
-      case 6:
+      case Skin.INT64_TYPE:
         item = value.l;
         break;
-      case 7:
+      case Skin.SINGLE_TYPE:
         item = value.f;
         break;
-      case 8:
+      case Skin.DOUBLE_TYPE:
         item = value.d;
         break;
-      case 9:
+      case Skin.POINTER_TYPE:
         item = value.p != Skin.NIL ? this.CacheMessage(value) : null;
         break;
-      case 10:
-      case 11:
+      case Skin.STRING_TYPE:
+      case Skin.BYTES_TYPE:
         // A null pointer gives "" here, not null.
         item = value.p != Skin.NIL ? Marshal.PtrToStringAnsi(value.p) : "";
         break;
@@ -260,8 +247,7 @@ namespace Chameleon.Calls {
     }
 
     public Object GetValue(int index) { // get field value
-      Object result = this.GetValue(null, index);
-      return result;
+      return this.GetValue(null, index);
     }
 
     /// <summary>
@@ -273,12 +259,10 @@ namespace Chameleon.Calls {
       if (this._cache == null) {
         this._cache = new Dictionary<IntPtr, Object>();
       } else {
-        IntPtr ptr = value.p;
-        if (this._cache.TryGetValue(ptr, out item)) return item;
+        if (this._cache.TryGetValue(value.p, out item)) return item;
       }
-      item = new Message(Skin._extern.CreateRecord(9, ref value, 0));
-      IntPtr key = value.p;
-      this._cache[key] = item;
+      item = new Message(Skin._extern.CreateRecord(Skin.POINTER_TYPE, ref value, Skin.NO_PARSER));
+      this._cache[value.p] = item;
       return item;
     }
 
