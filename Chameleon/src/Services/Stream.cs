@@ -16,7 +16,7 @@ namespace Chameleon.Services {
 
     public Stream() {
       Skin.Value value = Skin.EMPTY;
-      this._record = Skin._extern.CreateRecord(5, ref value, 0);
+      this._record = Skin._extern.CreateRecord(5, ref value, Skin.NO_PARSER);
     }
 
     private void Release() {
@@ -28,21 +28,20 @@ namespace Chameleon.Services {
 
     public static Stream FromFile(String file) {
       Stream decoder = new Stream();
-      int count = 1;
-      Skin._extern.SetString(decoder._record, null, ref count, file);
+      int index = 1;
+      Skin._extern.SetString(decoder._record, null, ref index, file);
       return decoder;
     }
 
     public override string ToString() { // convert to string
-      string text = Skin._extern.GetString(this._record, null, -1, 14, 0);
-      return text;
+      return Skin._extern.GetString(this._record, null, Skin.DESCRIPTION_FIELD, Skin.STREAM_TYPE, Skin.NO_PARSER);
     }
 
     public void SetFlags(int flags) {
-       int type = 4;
+       int index = 4;
        Skin.Value value = Skin.EMPTY;
        value.i = flags;
-       Skin._extern.SetField(this._record, null, ref type, 5, ref value);
+       Skin._extern.SetField(this._record, null, ref index, Skin.INT32_TYPE, ref value);
     }
   
     /// <summary>
@@ -55,24 +54,24 @@ namespace Chameleon.Services {
       IntPtr ptr = this._record;
       int size = 0;
       while (true) {
-        Skin._extern.GetFields(ptr, Skin.USE_CONST, chash._id, 2, null, ref size);
+        Skin._extern.GetFields(ptr, Skin.USE_CONST, chash._id, Skin.BYTE_TYPE, null, ref size);
         if (size != 0) {
           data = new byte[size];
-          Skin._extern.GetFields(ptr, Skin.USE_CONST, chash._id, 2, data, ref size);
+          Skin._extern.GetFields(ptr, Skin.USE_CONST, chash._id, Skin.BYTE_TYPE, data, ref size);
           if (ptr != this._record) {
             // Only records created during this walk are deleted, never this._record.
             Skin._extern.DeleteRecord(ptr);
           }
           break;
         }
-        int type = 12;
+        int type = Skin.RECORD_TYPE;
         Skin.Value value = Skin.EMPTY;
-        Skin._extern.GetField(ptr, null, -3, ref type, ref value);
+        Skin._extern.GetField(ptr, null, Skin.DEFAULT_FIELD, ref type, ref value);
         if (ptr != this._record) {
           Skin._extern.DeleteRecord(ptr);
         }
         if (value.p != Skin.NIL) {
-          ptr = Skin._extern.CreateRecord(type, ref value, 0);
+          ptr = Skin._extern.CreateRecord(type, ref value, Skin.NO_PARSER);
         } else {
           break;
         }
@@ -81,7 +80,7 @@ namespace Chameleon.Services {
     }
 
     public void SetHash(Consts chash) {
-      int index = (int)chash;
+      int index = chash;
       Skin.Value value = Skin.EMPTY;
       value.i = 7;
       Skin._extern.SetField(this._record, Skin.USE_CONST, ref index, -2, ref value);
@@ -92,7 +91,7 @@ namespace Chameleon.Services {
       flags |= wbits << 8;
       if (input) {
         // Bit 28 marks the input direction. Unzip and Decrypt pass false.
-        flags |= 0x10000000;
+        flags |= Skin.INPUT_FILTER;
       }
       this.SetFlags(flags);
     }
@@ -103,25 +102,25 @@ namespace Chameleon.Services {
     /// </summary>
     public void SetCrypto(Consts ccrypto, Consts cpadding, byte[] key, byte[] iv, [MarshalAs(UnmanagedType.I1)] bool input) {
       int flags = 0;
-      if ((int)ccrypto == (int)Skin.DES) {
+      if (ccrypto == Skin.DES) {
         flags |= 4;
-      } else if ((int)ccrypto == (int)Skin.TripleDES) {
+      } else if (ccrypto == Skin.TripleDES) {
         flags |= 5;
-      } else if ((int)ccrypto == (int)Skin.Blowfish) {
+      } else if (ccrypto == Skin.Blowfish) {
         flags |= 6;
-      } else if ((int)ccrypto == (int)Skin.AES) {
+      } else if (ccrypto == Skin.AES) {
         flags |= 7;
       }
-      if ((int)cpadding == (int)Skin.PKCS7) {
-        flags |= 0x40;
+      if (cpadding == Skin.PKCS7) {
+        flags |= Skin.CRYPTO_PADDING;
       }
       if (input) {
-        flags |= 0x10000000;
+        flags |= Skin.INPUT_FILTER;
       }
       this.SetFlags(flags);
-      Skin._extern.SetFields(this._record, null, 9, 2, key, key.Length);
+      Skin._extern.SetFields(this._record, null, 9, Skin.BYTE_TYPE, key, key.Length);
       if (iv != null) {
-        Skin._extern.SetFields(this._record, null, 10, 2, iv, iv.Length);
+        Skin._extern.SetFields(this._record, null, 10, Skin.BYTE_TYPE, iv, iv.Length);
       }
     }
 
@@ -137,8 +136,7 @@ namespace Chameleon.Services {
 
     public Stream Unzip(int flags) {
       // The default window bits are 15.
-      Stream stream = this.Unzip(flags, 15);
-      return stream;
+      return this.Unzip(flags, 15);
     }
 
     public Stream Hash(Consts chash) {
@@ -159,13 +157,12 @@ namespace Chameleon.Services {
     /// Creates an empty record that holds this record at index -3, the link GetHash follows.
     /// </summary>
     private IntPtr NewChain() {
-      int index = -3;
+      int index = Skin.DEFAULT_FIELD;
       Skin.Value value = Skin.EMPTY;
-      IntPtr ptr = Skin._extern.CreateRecord(0, ref value, 0);
+      IntPtr ptr = Skin._extern.CreateRecord(Skin.EMPTY_TYPE, ref value, Skin.NO_PARSER);
       value.p = this._record;
-      Skin._extern.SetField(ptr, null, ref index, 12, ref value);
-      IntPtr result = ptr;
-      return result;
+      Skin._extern.SetField(ptr, null, ref index, Skin.RECORD_TYPE, ref value);
+      return ptr;
     }
 
     protected virtual void Dispose(bool free) {
