@@ -99,18 +99,14 @@ namespace Chameleon {
     /// Ref and Deref are identity hooks that subclasses can use to wrap stored references.
     /// </summary>
     protected virtual Object Ref(Object @ref) {
-      Object result = @ref;
-      return result;
+      return @ref;
     }
     protected virtual Object Deref(Object @ref) {
-      Object result = @ref;
-      return result;
+      return @ref;
     }
 
     protected virtual int Next(Link[] chain, int index) {
-      index++;
-      int next = index;
-      return next;
+      return index + 1;
     }
 
     /// <summary>
@@ -131,13 +127,11 @@ namespace Chameleon {
         index -= size;
       }
       Link link = next[index];
-      Object ref2 = (link != null) ? this.Deref(link._reference) : null;
-      return ref2;
+      return (link != null) ? this.Deref(link._reference) : null;
     }
     public Object GetRef(int index) {
       bool end = false;
-      Object result = this.GetRef(index, ref end);
-      return result;
+      return this.GetRef(index, ref end);
     }
 
     /// <summary>
@@ -171,11 +165,11 @@ namespace Chameleon {
       int acc = 0;
       int size = this._chain.Length - 1;
       Link[] next = this._chain;
-      Link object2 = new Link();
-      object2._reference = this.Ref(@ref);
+      Link entry = new Link();
+      entry._reference = this.Ref(@ref);
       while (true) {
         int I = 0;
-        while (I < size && !Atomic.Equals(Interlocked.CompareExchange(ref next[I], object2, null), null))
+        while (I < size && !Atomic.Equals(Interlocked.CompareExchange(ref next[I], entry, null), null))
           I = this.Next(next, I);
         if (I < size) {
           return acc+I;

@@ -7,8 +7,7 @@ namespace Chameleon.Calls {
 
     public static bool UpdateAll() { // update all
       // True when the native update returns 0.
-      bool many = Skin._extern.UpdateAllFeeds(0) == 0;
-      return many;
+      return Skin._extern.UpdateAllFeeds(0) == 0;
     }
 
     private Message _message;
@@ -24,7 +23,7 @@ namespace Chameleon.Calls {
       if (_feed != Skin.NIL) {
         Skin._extern.DeleteFeed(_feed);
       }
-      _feed = (IntPtr)Skin.NIL;
+      _feed = Skin.NIL;
       if (_message != null) {
 #pragma warning disable 0219
         // using disposes the object it captured, even though the field is cleared inside.
