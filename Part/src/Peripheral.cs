@@ -6,7 +6,7 @@ using System.Collections.Generic;
 /// </summary>
 public class Peripheral
 {
-    private System.Collections.Generic.Dictionary<string, byte[]> characteristicDict = new System.Collections.Generic.Dictionary<string, byte[]>();
+    private Dictionary<string, byte[]> characteristicDict = new Dictionary<string, byte[]>();
 
     public Peripheral(string address, string name)
     {
